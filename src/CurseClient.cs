@@ -3,7 +3,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using Amazon.MCP.Common.Contracts;
-using Amazon.MCP.Common.Response;
 using Amazon.MCP.Common.Utilities;
 using Newtonsoft.Json;
 using Amazon.MCP.Common.Resources;
