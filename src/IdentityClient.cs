@@ -18,7 +18,7 @@ namespace Clients.Kraken
     /// </summary>
     public class IdentityClient
     {
-        static string TWITCH_REVOKE_URI = "https://id.twitch.tv/oauth2/revoke";
+        public static string TWITCH_REVOKE_URI = "https://id.twitch.tv/oauth2/revoke";
         static string CLIENT_ID_HEADER = "Client-ID";
         static string TWITCH_API_V5_ACCEPT = "application/vnd.twitchtv.v5+json";
 

@@ -50,8 +50,8 @@ namespace Clients.Kraken
         }
 
         /// <summary>
-        /// Calls itself again after the refresh, not base.IsValid, so each further 400 or 401
-        /// forces another refresh. Nothing in this method limits the number of attempts.
+        /// Makes at most two attempts. A second 400 or 401 after the forced refresh propagates as
+        /// RetryableTwitchAuthException.
         /// </summary>
         public override async Task<bool> IsValid(ITwitchTokenProvider ttp)
         {
@@ -65,7 +65,7 @@ namespace Clients.Kraken
             }
             // Reached only when the first call threw a retryable exception.
             ttp.ForceRefreshAccessToken(true);
-            return await IsValid(ttp);
+            return await base.IsValid(ttp);
         }
     }
 }
