@@ -45,9 +45,8 @@ namespace Clients.Kraken
         {
             using (HttpClient client = new HttpClient())
             {
-                // This encodes the parameter clientId, which goes into the form body. The field
-                // clientid is sent unencoded as the Client-ID header.
-                clientId = HttpUtility.UrlEncode(clientId);
+                // The form content encodes clientId once; the field clientid is sent as the
+                // Client-ID header.
 
                 // Scopes are joined with spaces, e.g. {"a", "b"} becomes "a b". An empty sequence
                 // gives an empty scope value.
