@@ -113,8 +113,7 @@ namespace Clients.Kraken
 
                 try
                 {
-                    var result = JsonConvert.DeserializeObject<GetFuelTokenResult>(contents);
-                    return result;
+                    return JsonConvert.DeserializeObject<GetFuelTokenResult>(contents);
                 }
                 catch (Exception ex)
                 {
